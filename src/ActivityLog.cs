@@ -25,8 +25,8 @@ public sealed class ActivityLog
             ["event"] = "run",
             ["challenge"] = challengeId,
             ["status"] = r.Status.ToString(),
-            ["passed"] = r.Status == RunStatus.Ok ? r.Passed : null,
-            ["total"] = r.Status == RunStatus.Ok ? r.Total : null,
+            ["passed"] = r.Status == RunStatus.Graded ? r.Passed : null,
+            ["total"] = r.Status == RunStatus.Graded ? r.Total : null,
             ["failing"] = new JsonArray(r.All.Where(t => !t.Passed)
                                             .Select(t => (JsonNode?)JsonValue.Create(t.Id)).ToArray()),
         });

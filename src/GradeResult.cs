@@ -23,9 +23,9 @@ public sealed class GradeResult
     /// </summary>
     public int Total => Tests.Count + ModelChecks.Count + TableChecks.Count + ReportChecks.Count;
     /// <summary>
-    /// This needs an Ok status. An Ok run with no checks counts as all passed, since 0 equals 0.
+    /// This needs a Graded status. A Graded run with no checks counts as all passed, since 0 equals 0.
     /// </summary>
-    public bool AllPassed => Status == RunStatus.Ok && Passed == Total;
+    public bool AllPassed => Status == RunStatus.Graded && Passed == Total;
 
     public DateTime? ReportSavedAt { get; init; }
 }
