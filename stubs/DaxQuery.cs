@@ -60,12 +60,13 @@ internal sealed class DaxQuery
         return result;
     }
 
-    /// <summary>Whether a row of the table passes a role's filter expression.</summary>
-    public bool Keeps(string table, string filter, object?[] row)
+    /// <summary>A role's filter expression on a table, parsed once, as a test of each row.</summary>
+    public Func<object?[], bool> RowFilter(string table, string filter)
     {
         Tokenize(filter);
         Bind(table);
-        return Truth(Scalar(Parse(), new([], row)));
+        var predicate = Parse();
+        return row => Truth(Scalar(predicate, new([], row)));
     }
 
     private QueryResult Evaluate(Expr table)

@@ -52,7 +52,7 @@ public sealed class ModelFileEngine : IQueryEngine
         foreach (var (table, filter) in r["filters"]?.AsObject() ?? [])
         {
             var t = Tables[table];
-            tables[t.Name] = t with { Rows = t.Rows.Where(row => new DaxQuery(this).Keeps(t.Name, filter!.GetValue<string>(), row)).ToList() };
+            tables[t.Name] = t with { Rows = t.Rows.Where(new DaxQuery(this).RowFilter(t.Name, filter!.GetValue<string>())).ToList() };
         }
         return new ModelFileEngine(_model, tables);
     }
