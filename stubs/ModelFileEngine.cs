@@ -61,9 +61,8 @@ public sealed class ModelFileEngine : IQueryEngine
     /// names those queries give; null when the query reads no INFO function.</summary>
     private QueryResult? Info(string dax)
     {
-        var roles = Items("roles").ToList();
         if (dax.Contains("INFO.TABLEPERMISSIONS()"))
-            return Result(["Role", "Table", "Filter"], roles.SelectMany(r => (r["filters"]?.AsObject() ?? [])
+            return Result(["Role", "Table", "Filter"], Items("roles").SelectMany(r => (r["filters"]?.AsObject() ?? [])
                 .Select(f => new object?[] { Text(r, "Name"), f.Key, Value(f.Value) })));
         if (dax.Contains("INFO.VIEW.COLUMNS()"))
             return Result(["Table", "DataType", "DataCategory", "Type", "Name", "SummarizeBy", "SortByColumn", "IsHidden", "IsKey"],
@@ -82,7 +81,7 @@ public sealed class ModelFileEngine : IQueryEngine
             return Result(["Table", "Name", "Expression"],
                 Items("measures").Select(m => new[] { Value(m["Table"]), Value(m["Name"]), Value(m["Expression"]) }));
         if (dax.Contains("INFO.ROLES()"))
-            return Result(["Name"], roles.Select(r => new[] { Value(r["Name"]) }));
+            return Result(["Name"], Items("roles").Select(r => new[] { Value(r["Name"]) }));
         if (dax.Contains("INFO.TABLES()"))
             return Result(["Name", "DataCategory", "IsHidden"],
                 Tables.Values.Select(t => new[] { t.Name, Value(t.Json["DataCategory"]) ?? "Regular", Flag(t.Json, "IsHidden") }));
@@ -110,7 +109,7 @@ public sealed class ModelFileEngine : IQueryEngine
     {
         null or System.Text.Json.JsonValueKind.Null => null,
         System.Text.Json.JsonValueKind.String => n.GetValue<string>(),
-        System.Text.Json.JsonValueKind.Number => n.AsValue().TryGetValue<long>(out var l) ? l : n.GetValue<double>(),
+        System.Text.Json.JsonValueKind.Number => n.AsValue().TryGetValue<long>(out var l) ? l : (object)n.GetValue<double>(),
         System.Text.Json.JsonValueKind.True or System.Text.Json.JsonValueKind.False => n.GetValue<bool>(),
         _ => n.ToJsonString(),
     };
