@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -47,7 +48,7 @@ public sealed class ActivityLog
             // Time and version are added first so every line leads with them. Entry keys copied
             // after them can overwrite them if the names match. Each value is cloned because a
             // JsonNode can have only one parent and these already belong to entry.
-            var stamped = new JsonObject { ["time"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+            var stamped = new JsonObject { ["time"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture),
                                            ["version"] = _version };
             foreach (var (k, v) in entry) stamped[k] = v?.DeepClone();
             Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
@@ -83,7 +84,7 @@ public sealed class ActivityLog
             ["kind"] = "jalnonia-results",
             ["format"] = 1,
             ["version"] = _version,
-            ["exported"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+            ["exported"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture),
             ["progress"] = new JsonObject(challenges
                 .Select(c => new KeyValuePair<string, JsonNode?>(c.Id, new JsonObject
                 {
