@@ -149,20 +149,7 @@ public sealed class RoleTests
 
     private static Dictionary<string, List<string>> ReadColumns(IQueryEngine engine)
     {
-        var result = engine.Query("""
-            EVALUATE
-            VAR R = SELECTCOLUMNS( INFO.COLUMNS(), "RID", [ID], "RName", COALESCE( [ExplicitName], [InferredName] ),
-              "RSB", [SummarizeBy], "RSort", [SortByColumnID],
-              "RHid", IF( [IsHidden], "True", "False" ), "RKey", IF( [IsKey], "True", "False" ) )
-            RETURN SELECTCOLUMNS( INFO.VIEW.COLUMNS(),
-              "Table", [Table], "DataType", [DataType], "DataCategory", [DataCategory], "Type", [Type],
-              "Name", VAR c = [ID] RETURN MAXX( FILTER( R, [RID] = c ), [RName] ),
-              "SummarizeBy", VAR c = [ID] RETURN SWITCH( MAXX( FILTER( R, [RID] = c ), [RSB] ),
-                1, "Default", 2, "None", 3, "Sum", 4, "Min", 5, "Max", 6, "Count", 7, "Average", 8, "DistinctCount" ),
-              "SortByColumn", VAR c = [ID] VAR s = MAXX( FILTER( R, [RID] = c ), [RSort] ) RETURN MAXX( FILTER( R, [RID] = s ), [RName] ),
-              "IsHidden", VAR c = [ID] RETURN MAXX( FILTER( R, [RID] = c ), [RHid] ),
-              "IsKey", VAR c = [ID] RETURN MAXX( FILTER( R, [RID] = c ), [RKey] ) )
-            """);
+        var result = engine.Query(Grader.ColumnsQuery);
         var result2 = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
         for (var i = 0; i < result.Rows.Count; i++)
         {
