@@ -81,10 +81,10 @@ public sealed class RoleTests
             if (t.AsUser == null)
             {
                 // No user: the expression as is, on a connection that enforces the role.
-                var audit = AsRole();
-                if (audit == null) return Fail("Could not connect as the role \"" + _role + "\": " + _asRoleError);
+                var roleEngine = AsRole();
+                if (roleEngine == null) return Fail("Could not connect as the role \"" + _role + "\": " + _asRoleError);
                 // No security arguments, since the connection applies the role itself.
-                learner = audit.Query(Build(t, got, new List<string>()));
+                learner = roleEngine.Query(Build(t, got, new List<string>()));
             }
             else
             {
@@ -121,11 +121,11 @@ public sealed class RoleTests
         for (var i = 0; i < result.Rows.Count; i++)
         {
             var row = result.Row(i);
-            string s(string k) => Convert.ToString(row.GetValueOrDefault(k), CultureInfo.InvariantCulture) ?? "";
+            string Cell(string k) => Convert.ToString(row.GetValueOrDefault(k), CultureInfo.InvariantCulture) ?? "";
             // Only the graded role's permissions, by name ignoring case. Blank filters add no
             // argument. A repeated table keeps the last filter read.
-            if (string.Equals(s("Role"), _role, StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(s("Filter")))
-                _learnerFilters[s("Table")] = s("Filter");
+            if (string.Equals(Cell("Role"), _role, StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(Cell("Filter")))
+                _learnerFilters[Cell("Table")] = Cell("Filter");
         }
         return _learnerFilters;
     }
@@ -150,7 +150,7 @@ public sealed class RoleTests
     private static Dictionary<string, List<string>> ReadColumns(IQueryEngine engine)
     {
         var result = engine.Query(Grader.ColumnsQuery);
-        var result2 = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+        var byTable = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
         for (var i = 0; i < result.Rows.Count; i++)
         {
             var row = result.Row(i);
@@ -158,10 +158,10 @@ public sealed class RoleTests
             if (string.Equals(Convert.ToString(row.GetValueOrDefault("Type")), "RowNumber", StringComparison.OrdinalIgnoreCase)) continue;
             var table = Convert.ToString(row.GetValueOrDefault("Table"), CultureInfo.InvariantCulture) ?? "";
             var name = Convert.ToString(row.GetValueOrDefault("Name"), CultureInfo.InvariantCulture) ?? "";
-            if (!result2.TryGetValue(table, out var list)) result2[table] = list = new();
+            if (!byTable.TryGetValue(table, out var list)) byTable[table] = list = new();
             list.Add(name);
         }
-        return result2;
+        return byTable;
     }
 
     /// <summary>USERPRINCIPALNAME() and USERNAME(), replaced by the user's name as a quoted
@@ -212,22 +212,22 @@ public sealed class RoleTests
         var gotByKey = new Dictionary<string, object>();
         // The value is at index keys, right after the grouping columns, as Build places it. A
         // later learner row with the same key overwrites an earlier one.
-        foreach (var r in learner.Rows) gotByKey[cv(r)] = r[keys];
+        foreach (var r in learner.Rows) gotByKey[KeyOf(r)] = r[keys];
         var used = new HashSet<string>();
         foreach (var r in exp.Rows)
         {
-            var k = cv(r);
+            var k = KeyOf(r);
             used.Add(k);
             // Rows keep the expected result's order; a key the learner lacks gets null for got.
             m.Rows.Add(r.Take(keys).Append(gotByKey.GetValueOrDefault(k)).Append(r[keys]).ToArray());
         }
         // Rows only the learner returned come last, with null for exp.
         foreach (var r in learner.Rows)
-            if (!used.Contains(cv(r))) m.Rows.Add(r.Take(keys).Append(r[keys]).Append(null).ToArray());
+            if (!used.Contains(KeyOf(r))) m.Rows.Add(r.Take(keys).Append(r[keys]).Append(null).ToArray());
         return m;
 
         // Grouping values joined by \x01 form the row key, so ("a","bc") and ("ab","c") stay
         // distinct. Values that Comparer.Show renders alike share one key.
-        string cv(object[] row) => string.Join("\x01", row.Take(keys).Select(Comparer.Show));
+        string KeyOf(object[] row) => string.Join("\x01", row.Take(keys).Select(Comparer.Show));
     }
 }
