@@ -121,10 +121,10 @@ public static class Grader
             };
         }
 
-        string? roleTable = null;
-        // The assignment keeps the role's table for the role tests. It stays null when the
+        string? role = null;
+        // The assignment keeps the role's exact name for the role tests. It stays null when the
         // challenge names no role.
-        if (c.Role is not null && (roleTable = RoleTests.FindRole(engine, c.Role)) is null)
+        if (c.Role is not null && (role = RoleTests.FindRole(engine, c.Role)) is null)
         {
             return new GradeResult
             {
@@ -167,16 +167,16 @@ public static class Grader
         var result = new GradeResult { Status = RunStatus.Graded, ReportSavedAt = report?.SavedAt };
 
         // A role challenge runs the role tests instead of c.Tests, never both.
-        if (roleTable is not null)
+        if (role is not null)
         {
-            result.Tests.AddRange(RoleTests.Run(c, engine, roleTable));
+            result.Tests.AddRange(RoleTests.Run(c, engine, role));
         }
         else
         {
-        foreach (var t in c.Tests)
-        {
-            result.Tests.Add(RunTest(c, t, engine, inlineMeasureDax));
-        }
+            foreach (var t in c.Tests)
+            {
+                result.Tests.Add(RunTest(c, t, engine, inlineMeasureDax));
+            }
         }
 
         // One query per source serves every model check that reads it.
@@ -334,7 +334,7 @@ public static class Grader
         string Found(int i)
         {
             // Say the item back to the learner rather than making them go and look for it.
-            string described = source.ToLowerInvariant() switch
+            return source.ToLowerInvariant() switch
             {
                 "relationships" =>
                 $"{Cell(i, "FromTable")}[{Cell(i, "FromColumn")}] ({Cell(i, "FromCardinality")}) -> " +
@@ -342,8 +342,6 @@ public static class Grader
                 "columns" => Cell(i, "Table") + "[" + Cell(i, "Name") + "]",
                 _ => Cell(i, "Name"),
             };
-
-            return described;
         }
         var all = Enumerable.Range(0, rows.Rows.Count).ToList();
         var where = all.Where(i => Match(i, m.Where)).ToList();
