@@ -32,7 +32,7 @@ public static class ReportChecks
     {
         // A pass always drops the error and diffs and reports a count of 0. A failure with null
         // diffs reports an empty list and a count of 0.
-        TestOutcome o(bool ok, string? error = null, List<Diff>? diffs = null) =>
+        TestOutcome Outcome(bool ok, string? error = null, List<Diff>? diffs = null) =>
             new(c.Id, c.Name, c.Situation, ok, ok ? null : error, ok ? new() : diffs ?? new(), ok ? 0 : diffs?.Count ?? 0);
 
         var all = r.Pages.SelectMany(p => p.Visuals.Select(v => (P: p, V: v))).ToList();
@@ -41,7 +41,7 @@ public static class ReportChecks
         {
             // A visual of this kind, using these fields, somewhere in the report.
             case "visual":
-                if (all.Any(x => Matches(x.V, c.VisualTypes, c.Fields))) return o(true);
+                if (all.Any(x => Matches(x.V, c.VisualTypes, c.Fields))) return Outcome(true);
                 // Diffs list only visuals of an accepted type, at most 5. Zero of them means
                 // nothing of that kind exists, which is why the message asks whether the report
                 // was saved.
@@ -50,7 +50,7 @@ public static class ReportChecks
                                                      string.Join(", ", c.Fields.Select(Plain)),
                                                      string.Join(", ", x.V.Fields)))
                                .Take(5).ToList();
-                return o(false,
+                return Outcome(false,
                     found.Count == 0 ? "No visual like this on any page yet. Did you save (Ctrl+S)?"
                                      : "A visual of this kind is there, but it doesn't use these fields.",
                     found);
@@ -62,7 +62,7 @@ public static class ReportChecks
                     .Select(x => new Diff($"{x.P.DisplayName}: {x.V.Type}",
                         "not " + string.Join(", ", c.Fields.Select(Plain)),
                         string.Join(", ", x.V.Fields))).Take(5).ToList();
-                return o(offending.Count == 0, "A visual uses a field it shouldn't.", offending);
+                return Outcome(offending.Count == 0, "A visual uses a field it shouldn't.", offending);
 
             // Every page has a slicer on the field, each in a sync group that syncs filters,
             // and all of them in the same group.
@@ -86,7 +86,7 @@ public static class ReportChecks
                     }
                 }
                 if (groups.Count > 1) problems.Add(new("sync groups", "one group", string.Join(", ", groups)));
-                return o(problems.Count == 0, "The slicers on each page are not all synced together.", problems);
+                return Outcome(problems.Count == 0, "The slicers on each page are not all synced together.", problems);
 
             // visualInteractions[source → target].type = NoFilter.
             case "interaction":
@@ -104,13 +104,13 @@ public static class ReportChecks
                     var actual = interaction?["type"]?.GetValue<string>() ?? "Default";
                     // Any type other than "NoFilter", including a missing entry, counts as
                     // filtering.
-                    var got_nofilter = actual == "NoFilter";
-                    return o(got_nofilter == c.NoFilter,
+                    var gotNoFilter = actual == "NoFilter";
+                    return Outcome(gotNoFilter == c.NoFilter,
                         diffs: new() { new($"{p.DisplayName}: {src.Describe()} -> {tgt.Describe()}",
                             c.NoFilter ? "None (no interaction)" : "filters it",
-                            got_nofilter ? "None" : actual) });
+                            gotNoFilter ? "None" : actual) });
                 }
-                return o(false, $"Could not find {c.Source} and {c.Target} on one page. Were they removed or changed?");
+                return Outcome(false, $"Could not find {c.Source} and {c.Target} on one page. Were they removed or changed?");
 
             // A page must be a drill-through target whose parameters use the field.
             case "drillthrough":
@@ -120,19 +120,19 @@ public static class ReportChecks
                     if (p.Json["pageBinding"] is not JsonObject b || b["type"]?.GetValue<string>() != "Drillthrough") continue;
                     var filters = b["parameters"]?.AsArray() ?? [];
                     if (filters.Any(x => { var f = ReportModel.Field(x?["fieldExpr"]); return f is not null && Is(f, c.Field); }))
-                        return o(true);
+                        return Outcome(true);
                 }
                 // These pages have the field only as a page filter, so they are listed as the
                 // likely near miss.
-                var dps = r.Pages.Where(p => p.Json["filterConfig"]?["filters"]?.AsArray()
+                var nearMisses = r.Pages.Where(p => p.Json["filterConfig"]?["filters"]?.AsArray()
                     .Any(f => { var ff = ReportModel.Field(f?["field"]); return ff is not null && Is(ff, c.Field); }) == true)
                     .Select(p => new Diff(p.DisplayName, Plain(c.Field) + " in the Drill through well", "page filter"))
                     .ToList();
-                return o(false, $"No page is a drill-through target for {Plain(c.Field)}.", dps);
+                return Outcome(false, $"No page is a drill-through target for {Plain(c.Field)}.", nearMisses);
 
             // An unknown type fails with no diffs and a count of 0.
             default:
-                return o(false, $"Unknown report check type '{c.Type}'.");
+                return Outcome(false, $"Unknown report check type '{c.Type}'.");
         }
     }
 }
