@@ -61,20 +61,20 @@ public sealed class ActivityLog
     // Every event, oldest first.
     public List<JsonNode> Read()
     {
-        var out_ = new List<JsonNode>();
+        var events = new List<JsonNode>();
         try
         {
-            if (!File.Exists(_path)) return out_;
+            if (!File.Exists(_path)) return events;
             foreach (var line in File.ReadAllLines(_path))
             {
                 // A malformed line is skipped and the rest are still read. A missing or unreadable
                 // file yields an empty list.
-                try { var n = JsonNode.Parse(line); if (n != null) out_.Add(n); }
+                try { var n = JsonNode.Parse(line); if (n != null) events.Add(n); }
                 catch (JsonException) { }
             }
         }
         catch (Exception) { }
-        return out_;
+        return events;
     }
 
     // Progress for each attempted challenge plus the full log, as indented JSON.

@@ -115,8 +115,8 @@ public static class ReportLocator
         var cmd = Wmi($"SELECT CommandLine FROM Win32_Process WHERE ProcessId = {parent}", "CommandLine");
         // A quoted path is tried first, since it may contain spaces. Otherwise the first unquoted
         // token ending in .pbip is used.
-        var mm = cmd is null ? null : Regex.Match(cmd, @"""([^""]+\.pbip)""|(\S+\.pbip)", RegexOptions.IgnoreCase);
-        return mm is { Success: true } ? FromPath(mm.Groups[1].Success ? mm.Groups[1].Value : mm.Groups[2].Value) : null;
+        var match = cmd is null ? null : Regex.Match(cmd, @"""([^""]+\.pbip)""|(\S+\.pbip)", RegexOptions.IgnoreCase);
+        return match is { Success: true } ? FromPath(match.Groups[1].Success ? match.Groups[1].Value : match.Groups[2].Value) : null;
     }
 
     public static ReportLocation Locate(string server)
